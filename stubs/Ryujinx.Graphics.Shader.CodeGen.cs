@@ -43,8 +43,8 @@ public static class ModuleWriter
         var layout = stage switch
         {
             ShaderStage.TessellationControl => "layout (vertices = 3) out;\n",
-            ShaderStage.TessellationEvaluation => TessLayout(gpu.QueryGraphicsState()) is var (p, s, o)
-                ? $"layout ({p.Glsl}, {s.Glsl}, {o.Glsl}) in;\n" : "",
+            ShaderStage.TessellationEvaluation =>
+                $"layout ({string.Join(", ", TessLayout(gpu.QueryGraphicsState()).Select(m => m.Glsl))}) in;\n",
             ShaderStage.Geometry => "layout (triangles) in;\nlayout (points, max_vertices = 1) out;\n",
             ShaderStage.Compute => $"layout (local_size_x = {gpu.QueryComputeLocalSizeX()}, local_size_y = " +
                 $"{gpu.QueryComputeLocalSizeY()}, local_size_z = {gpu.QueryComputeLocalSizeZ()}) in;\n",
@@ -62,8 +62,7 @@ public static class ModuleWriter
             case ShaderStage.TessellationControl:
                 return [[26, 3]];  // OutputVertices 3
             case ShaderStage.TessellationEvaluation:
-                var (patch, spacing, order) = TessLayout(gpu.QueryGraphicsState());
-                return [[patch.Mode], [spacing.Mode], [order.Mode]];
+                return [.. TessLayout(gpu.QueryGraphicsState()).Select(m => new[] { m.Mode })];
             case ShaderStage.Geometry:
                 return [[22], [27], [26, 1]];  // Triangles, OutputPoints, OutputVertices 1
             case ShaderStage.Fragment:
@@ -76,8 +75,8 @@ public static class ModuleWriter
     }
 
     // The evaluation stage's primitive, spacing and winding, as SPIR-V modes and GLSL qualifiers.
-    private static ((uint Mode, string Glsl), (uint Mode, string Glsl), (uint Mode, string Glsl)) TessLayout(GpuGraphicsState state) =>
-    (
+    private static (uint Mode, string Glsl)[] TessLayout(GpuGraphicsState state) =>
+    [
         state.TessPatchType switch
         {
             TessPatchType.Quads => (24u, "quads"),
@@ -90,6 +89,6 @@ public static class ModuleWriter
             TessSpacing.FractionalOddSpacing => (3u, "fractional_odd_spacing"),
             _ => (1u, "equal_spacing"),
         },
-        state.TessCw ? (4u, "cw") : (5u, "ccw")
-    );
+        state.TessCw ? (4u, "cw") : (5u, "ccw"),
+    ];
 }
