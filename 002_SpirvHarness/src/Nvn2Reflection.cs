@@ -53,9 +53,11 @@ internal sealed class Nvn2Reflection
             var header = section + 0x2C;
             var uniforms = start + At(header + 12);
             var pool = start + At(header + 60);
-            for (var u = 0; u < At(header + 8); u++)
+            var count = At(header + 8);
+            for (var u = 0; u < count; u++)
             {
                 var entry = uniforms + u * UniformSize;
+                // Read for its bounds check: the whole entry must lie inside the blob.
                 At(entry + UniformSize - 4);
                 var name = pool + At(entry);
                 // The name's length counts its NUL.
