@@ -46,6 +46,10 @@ public class ExtractTests
         Assert.Equal(["byte/item_menuicon.bin", "byte/item_paint.bin", "byte/map_buildings.bin", "byte/map_parts.bin", "byte/villager_portrait.bin"], manifest.Byte);
         Assert.Equal(["images/items/item_100.png", "images/items/item_101.png", "images/ui/cursor.png"], manifest.Images);
         Assert.False(Directory.Exists(output + ".tmp"));
+
+        // The same folder named with a trailing separator: the new export replaces the old one.
+        Assert.Equal(["@progress 1 3", "@progress 2 3", "@progress 3 3", "@done"], Run(dump, output + Path.DirectorySeparatorChar).Lines);
+        Assert.NotNull(GameDataExporter.ReadManifest(output));
     }
 
     [Fact]

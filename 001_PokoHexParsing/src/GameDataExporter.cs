@@ -22,7 +22,9 @@ public static class GameDataExporter
             throw new FileNotFoundException("The romfs has no asset store (motor_asset_re). Select the complete game dump.");
         }
 
-        destination = Path.GetFullPath(destination);
+        // A trailing separator is dropped so the staging folder is a sibling, not a child that
+        // the old export's deletion would take with it.
+        destination = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destination));
         // Export goes to a sibling staging folder so a failed run never leaves a half-written
         // export at the destination.
         string scratch = destination + ".tmp";
