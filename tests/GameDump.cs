@@ -218,7 +218,7 @@ internal static class GameDump
 
     // A G1T texture with one 16 by 16 BC1 page. Every block is red in its left two columns and
     // transparent in the right two (three-colour mode: colour 0 equals colour 1, index 3).
-    private static byte[] Texture()
+    public static byte[] Texture()
     {
         var texture = new byte[52 + 512];
         "GT1G"u8.CopyTo(texture);

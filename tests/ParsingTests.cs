@@ -38,6 +38,19 @@ public class ParsingTests
     }
 
     [Fact]
+    public void TexturePagesAreReadFromTheirTiledLayout()
+    {
+        // Opaque black BC1 blocks, but for a red one at byte 32 of the 512-byte group: the third
+        // block of the first block row.
+        var g1t = GameDump.Texture();
+        g1t.AsSpan(52).Clear();
+        new byte[] { 0x00, 0xF8, 0x00, 0xF8 }.CopyTo(g1t, 52 + 32);
+        var pixels = GameTexture.ReadPages(g1t)[0].Pixels;
+        Assert.Equal([255, 0, 0, 255], pixels[(8 * 4)..(9 * 4)]);
+        Assert.Equal([0, 0, 0, 255], pixels[(8 * 16 * 4)..(8 * 16 * 4 + 4)]);
+    }
+
+    [Fact]
     public void OlderArchivesKeepItemsInTheirOwnLayout()
     {
         var folder = OlderArchive(damaged: false);

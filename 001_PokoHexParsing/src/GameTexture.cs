@@ -94,13 +94,13 @@ public static class GameTexture
         for (var line = 0; line < blocksHigh; line++)
         {
             var lineTile = line / 8;
-            // The bits of the row within its 8-row tile are spread across bits 4, 5 and 7 of the
+            // The bits of the row within its 8-row tile are spread across bits 4, 6 and 7 of the
             // byte offset inside the 512-byte group.
-            var lineSwizzle = (line & 1) << 4 | ((line >> 1) & 1) << 5 | ((line >> 2) & 1) << 7;
+            var lineSwizzle = (line & 1) << 4 | ((line >> 1) & 1) << 6 | ((line >> 2) & 1) << 7;
             var tileRow = lineTile / swidth * pitchTiles * swidth + lineTile % swidth;
             for (var column = 0; column < pitch; column++)
             {
-                var swizzle = (column & 15) | lineSwizzle | ((column >> 4) & 1) << 6 | ((column >> 5) & 1) << 8;
+                var swizzle = (column & 15) | lineSwizzle | ((column >> 4) & 1) << 5 | ((column >> 5) & 1) << 8;
                 var source = (tileRow + column / 64 * swidth) * 512 + swizzle;
                 // Bytes past the end of the source data are left as zero instead of throwing, so
                 // short data decodes as transparent or black.
