@@ -99,7 +99,7 @@ public sealed class AssetStore : IDisposable
             if (IsZlib(pack))
                 using (MemoryStream packed = new(payload, packEnd, packedSize, false))
                 using (ZLibStream inflater = new(packed, CompressionMode.Decompress))
-                    inflater.ReadAtLeast(data.AsSpan(position, counted), counted, false);
+                    inflater.ReadAtLeast(data.AsSpan(position, counted), counted, throwOnEndOfStream: true);
             else pack[..Math.Min(packedSize, counted)].CopyTo(data.AsSpan(position));
             position += counted;
         }
