@@ -1,5 +1,5 @@
 // Stand-in for the fixed-size arrays of Ryujinx.Common that the shader translator's graphics state
-// takes; only what 002_SpirvHarness uses.
+// takes; only what SpirvHarness uses.
 using System.Runtime.CompilerServices;
 
 namespace Ryujinx.Common.Memory;

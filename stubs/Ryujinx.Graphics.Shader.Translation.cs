@@ -1,5 +1,5 @@
 // Stand-in for the translation front ends of Ryujinx.Graphics.Shader, the Maxwell Translator and
-// the Ampere AmpereTranslator: only what 002_SpirvHarness uses. No instruction is translated;
+// the Ampere AmpereTranslator: only what SpirvHarness uses. No instruction is translated;
 // Translate gives a minimal module for the stage.
 using Nx.Shaders.Ampere;
 using Ryujinx.Graphics.Shader.CodeGen;

@@ -1,5 +1,5 @@
 // Stand-in for Ryujinx.Graphics.Shader, the shader translator: only the types and members that
-// 002_SpirvHarness uses. It translates no instructions; see Translation and CodeGen.
+// SpirvHarness uses. It translates no instructions; see Translation and CodeGen.
 using Ryujinx.Common.Memory;
 
 namespace Ryujinx.Graphics.Shader;
