@@ -23,25 +23,25 @@ public sealed class GameArchive : IDisposable
         if ((uint)index >= Index.Length / 32)
             throw new InvalidDataException("The game archive version is not supported.");
         Span<byte> entry = Index.AsSpan(index * 32, 32);
-        long raw = BinaryPrimitives.ReadInt64LittleEndian(entry);
-        long compressedSize = BinaryPrimitives.ReadInt64LittleEndian(entry[8..]);
-        long rawSize = BinaryPrimitives.ReadInt64LittleEndian(entry[16..]);
+        long offset = BinaryPrimitives.ReadInt64LittleEndian(entry);
+        long size = BinaryPrimitives.ReadInt64LittleEndian(entry[8..]);
+        long storedSize = BinaryPrimitives.ReadInt64LittleEndian(entry[16..]);
         long type = BinaryPrimitives.ReadInt64LittleEndian(entry[24..]);
         // A type 0 entry is stored plainly and its stored length equals the field at +8. For type
         // 1 the field at +16 gives the stored length and the field at +8 gives the length after
         // decompression.
-        long length = type == 0 ? compressedSize : rawSize;
-        if ((type != 0 && type != 1) || compressedSize < 0 || compressedSize > 64L << 20 ||
-            rawSize < 0 || rawSize > 64L << 20 ||
-            (type == 0 && rawSize != compressedSize) || (length == 0 && compressedSize != 0) ||
-            raw < 0 || raw > Data.Length - length)
+        long length = type == 0 ? size : storedSize;
+        if ((type != 0 && type != 1) || size < 0 || size > 64L << 20 ||
+            storedSize < 0 || storedSize > 64L << 20 ||
+            (type == 0 && storedSize != size) || (length == 0 && size != 0) ||
+            offset < 0 || offset > Data.Length - length)
             throw new InvalidDataException("The game archive entry is invalid.");
         if (length == 0)
             return [];
         byte[] stored = new byte[(int)length];
-        Data.Position = raw;
+        Data.Position = offset;
         Data.ReadExactly(stored);
-        return type == 0 ? stored : Decompress(stored, (int)compressedSize);
+        return type == 0 ? stored : Decompress(stored, (int)size);
     }
 
     private static byte[] Decompress(byte[] data, int rawSize)
