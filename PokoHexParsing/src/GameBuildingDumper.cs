@@ -24,16 +24,16 @@ public static class GameBuildingDumper
         for (int index = 0; index < 128; index++)
         {
             Span<byte> building = buildings.AsSpan(64 + index * 92, 92);
-            ushort structure = BinaryPrimitives.ReadUInt16LittleEndian(building[50..]);
-            if (structure >= 4096)
+            ushort model = BinaryPrimitives.ReadUInt16LittleEndian(building[50..]);
+            if (model >= 4096)
                 throw new InvalidDataException("A building definition is outside its table.");
             // Each building's index at +50 selects a record in the table from entry 41, whose
             // value at +4 selects a record in the table from entry 40; the item id is read at +6
             // of that record.
-            ushort model = BinaryPrimitives.ReadUInt16LittleEndian(models.AsSpan(64 + structure * 16 + 4));
-            if (model >= 4096)
+            ushort structure = BinaryPrimitives.ReadUInt16LittleEndian(models.AsSpan(64 + model * 16 + 4));
+            if (structure >= 4096)
                 throw new InvalidDataException("A building definition is outside its table.");
-            ushort item = BinaryPrimitives.ReadUInt16LittleEndian(structures.AsSpan(64 + model * 80 + 6));
+            ushort item = BinaryPrimitives.ReadUInt16LittleEndian(structures.AsSpan(64 + structure * 80 + 6));
             // Item ids must be below 4600.
             if (item >= 4600)
                 throw new InvalidDataException("A building item is outside its table.");
