@@ -22,25 +22,25 @@ public sealed class AssetStore : IDisposable
         if (table.Length < 32 || !"_DRK0000"u8.SequenceEqual(table.AsSpan(0, 8)))
             throw new InvalidDataException("The asset table is not supported.");
         int count = BinaryPrimitives.ReadInt32LittleEndian(table.AsSpan(16));
-        int offset2 = BinaryPrimitives.ReadInt32LittleEndian(table.AsSpan(8));
+        int recordOffset = BinaryPrimitives.ReadInt32LittleEndian(table.AsSpan(8));
         for (int i = 0; i < count; i++)
         {
             // Every record must hold at least the 48 bytes whose fields are read below, and the
             // cursor is checked again on each pass because it comes from untrusted sizes.
-            if (offset2 < 0 || offset2 + 48 > table.Length || !"IDRK0000"u8.SequenceEqual(table.AsSpan(offset2, 8)))
+            if (recordOffset < 0 || recordOffset + 48 > table.Length || !"IDRK0000"u8.SequenceEqual(table.AsSpan(recordOffset, 8)))
                 throw new InvalidDataException("The asset table is damaged.");
-            int size = (int)BinaryPrimitives.ReadInt64LittleEndian(table.AsSpan(offset2 + 8));
-            int footer = (int)BinaryPrimitives.ReadInt64LittleEndian(table.AsSpan(offset2 + 16));
-            if (size < 48 || footer < 12 || offset2 + size > table.Length)
+            int size = (int)BinaryPrimitives.ReadInt64LittleEndian(table.AsSpan(recordOffset + 8));
+            int footer = (int)BinaryPrimitives.ReadInt64LittleEndian(table.AsSpan(recordOffset + 16));
+            if (size < 48 || footer < 12 || recordOffset + size > table.Length)
                 throw new InvalidDataException("The asset table is damaged.");
-            uint id = BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(offset2 + 36));
-            uint type = BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(offset2 + 40));
-            Span<byte> tail = table.AsSpan(offset2 + size - footer, footer);
+            uint id = BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(recordOffset + 36));
+            uint type = BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(recordOffset + 40));
+            Span<byte> tail = table.AsSpan(recordOffset + size - footer, footer);
             // The record's last footer bytes hold the asset's byte offset in its data file (uint32
             // at +2) and the data file index (uint16 at +10).
             Assets[id] = new(type, BinaryPrimitives.ReadUInt32LittleEndian(tail[2..]), BinaryPrimitives.ReadUInt16LittleEndian(tail[10..]));
             // Records start on 4-byte boundaries, so a 50-byte record moves the cursor on by 52.
-            offset2 += (size + 3) & ~3;
+            recordOffset += (size + 3) & ~3;
         }
     }
 
@@ -123,12 +123,12 @@ public sealed class AssetStore : IDisposable
             string file = $"0x{name:x8}.fdata";
             // The data file may sit in the root folder or in either mount point folder; the first
             // match wins.
-            foreach (string path in new[] { "", "MountPoint_1", "MountPoint_2" })
+            foreach (string folder in new[] { "", "MountPoint_1", "MountPoint_2" })
             {
-                string file2 = Path.Combine(Root, path, file);
-                if (File.Exists(file2))
+                string path = Path.Combine(Root, folder, file);
+                if (File.Exists(path))
                 {
-                    stream = File.OpenRead(file2);
+                    stream = File.OpenRead(path);
                     break;
                 }
             }
