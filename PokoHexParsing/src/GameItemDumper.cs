@@ -47,18 +47,18 @@ public static class GameItemDumper
         path = GetArchiveFolder(path);
         using var archive = new GameArchive(path);
         // The archive entry count identifies the game version, which fixes the parameter entry,
-        // text entry shift, header id, row stride and name field offset. For 12298 entries and
-        // English the text entry is 4454 + 192 = 4646.
-        var (paramFile, textipFile, textId, stride, itemOffset) = archive.EntryCount switch
+        // text entry shift, parameter version, row stride and name field offset. For 12298
+        // entries and English the text entry is 4454 + 192 = 4646.
+        var (paramFile, textShift, parameterVersion, stride, nameOffset) = archive.EntryCount switch
         {
             11783 => (853, 0, 2, 64, 28),
             12298 => (983, 192, 3, 68, 34),
             _ => throw new InvalidDataException("The game archive version is not supported.")
         };
         var parameters = archive.Read(paramFile);
-        var text = archive.Read(textFile + textipFile);
+        var text = archive.Read(textFile + textShift);
         if (parameters.Length < 64 || text.Length < 64 ||
-            BinaryPrimitives.ReadInt32LittleEndian(parameters.AsSpan(4)) != textId ||
+            BinaryPrimitives.ReadInt32LittleEndian(parameters.AsSpan(4)) != parameterVersion ||
             BinaryPrimitives.ReadInt32LittleEndian(text.AsSpan(4)) != 2)
             throw new InvalidDataException("The item tables are not supported.");
 
@@ -74,7 +74,7 @@ public static class GameItemDumper
         // since the count is fixed at 4600.
         for (ushort index = 1; index < parameterCount; index++)
         {
-            var nameIndex = BinaryPrimitives.ReadUInt16LittleEndian(parameters.AsSpan(64 + index * stride + itemOffset));
+            var nameIndex = BinaryPrimitives.ReadUInt16LittleEndian(parameters.AsSpan(64 + index * stride + nameOffset));
             // Name index 0 and indices past the text table mean the item has no name, so the item
             // is left out rather than failing.
             if (nameIndex == 0 || nameIndex >= textCount) continue;
