@@ -88,8 +88,8 @@ public static class GameTexture
         // The tiled data is laid out in 512-byte groups, each 64 bytes wide and 8 block rows high.
         // Pitch is counted in 64-byte steps, rounded up.
         var pitchTiles = (pitch + 63) / 64;
-        var swidth = 1;
-        while (swidth < 16 && swidth * 8 < blocksHigh) swidth *= 2;
+        var tilesPerColumn = 1;
+        while (tilesPerColumn < 16 && tilesPerColumn * 8 < blocksHigh) tilesPerColumn *= 2;
         var result = new byte[pitch * blocksHigh];
         for (var line = 0; line < blocksHigh; line++)
         {
@@ -97,11 +97,11 @@ public static class GameTexture
             // The bits of the row within its 8-row tile are spread across bits 4, 6 and 7 of the
             // byte offset inside the 512-byte group.
             var lineSwizzle = (line & 1) << 4 | ((line >> 1) & 1) << 6 | ((line >> 2) & 1) << 7;
-            var tileRow = lineTile / swidth * pitchTiles * swidth + lineTile % swidth;
+            var tileRow = lineTile / tilesPerColumn * pitchTiles * tilesPerColumn + lineTile % tilesPerColumn;
             for (var column = 0; column < pitch; column++)
             {
                 var swizzle = (column & 15) | lineSwizzle | ((column >> 4) & 1) << 5 | ((column >> 5) & 1) << 8;
-                var source = (tileRow + column / 64 * swidth) * 512 + swizzle;
+                var source = (tileRow + column / 64 * tilesPerColumn) * 512 + swizzle;
                 // Bytes past the end of the source data are left as zero instead of throwing, so
                 // short data decodes as transparent or black.
                 if (source < tiled.Length)
