@@ -42,14 +42,14 @@ public static class GameMapDumper
             if (size >= 255 || BinaryPrimitives.ReadUInt16LittleEndian(map[6..]) >= 4600)
                 throw new InvalidDataException("The map definition is invalid.");
 
-            var sizePair = sizes.AsSpan(64 + size * 4, 3);
+            var sizeBytes = sizes.AsSpan(64 + size * 4, 3);
             var row = list.AsSpan(i * 8, 8);
             BinaryPrimitives.WriteUInt16LittleEndian(row, definition);
             BinaryPrimitives.WriteUInt16LittleEndian(row[2..], BinaryPrimitives.ReadUInt16LittleEndian(map[6..]));
-            sizePair.CopyTo(row[4..]);
+            sizeBytes.CopyTo(row[4..]);
             // The flag is set only when definition byte 38 is 1, path byte 95 is 2 and none of the
             // three size bytes is zero.
-            row[7] = map[38] == 1 && route[95] == 2 && sizePair.IndexOf((byte)0) < 0 ? (byte)1 : (byte)0;
+            row[7] = map[38] == 1 && route[95] == 2 && sizeBytes.IndexOf((byte)0) < 0 ? (byte)1 : (byte)0;
         }
         return list;
     }
