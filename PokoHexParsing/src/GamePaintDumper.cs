@@ -42,7 +42,7 @@ public static class GamePaintDumper
             var good = definitions.AsSpan(64 + goodIndex * 80, 80);
             var material = good[65];
             if (material is >= 2 and <= 4)
-                list[i] = (byte)(good[65] - 1 | ((good[77] & 8) == 0 ? 0 : 4));
+                list[i] = (byte)(material - 1 | ((good[77] & 8) == 0 ? 0 : 4));
         }
         return list;
     }
