@@ -160,11 +160,11 @@ internal sealed class StaticGpuAccessor : IGpuAccessor, ILogger
     /// Every single-texture slot lies below 5 * 128 = 640, so array bindings begin there and are
     /// numbered per accessor, not per stage.
     /// </summary>
-    private const int ArraySlot = 5 * MaxTexturesPerStage * 2;  // 640: past every stage's single slots
+    private const int ArraySlot = ShaderStages * MaxTexturesPerStage * 2;  // 640: past every stage's single slots
     /// <summary>
     /// Every single-image slot lies below 5 * 32 = 160.
     /// </summary>
-    private const int ImageArraySlot = 5 * MaxImagesPerStage * 2;  // 160: past every stage's single slots
+    private const int ImageArraySlot = ShaderStages * MaxImagesPerStage * 2;  // 160: past every stage's single slots
 
     // Queries answered with a guess rather than from the capture.
     public readonly SortedSet<string> DrawTimeQueries = new();
