@@ -786,19 +786,19 @@ internal static class Program
         foreach (var g in all.GroupBy(r => Regex.Replace(r.Group, "^(effect|layout)_.*", "$1_*")).OrderBy(g => g.Key))
             sb.AppendLine($"  {g.Key,-24} {g.Count(),6}: {g.Count(r => r.Status == "ok")} / {g.Count(r => r.Status == "ok-retry")} / {g.Count(r => r.Status == "invalid")} / {g.Count(r => r.Status == "exception")} / {g.Count(r => r.Status == "timeout")}");
 
-        At(sb, "exceptions (by message)", all.Where(r => r.Status is "exception" or "timeout").Select(r => r.Error));
-        At(sb, "unsupported instruction forms (blocks)", all.SelectMany(r => r.Unsupported), 40);
-        At(sb, "unsupported mnemonics (blocks)", all.SelectMany(r => r.Unsupported.Select(u => u.Split(':', '.')[0]).Distinct()), 40);
-        At(sb, "spirv-val errors (first error, by message)", all.Where(r => r.ValError != "").Select(r => r.ValError));
-        At(sb, "translator messages (blocks reporting them)", all.SelectMany(r => r.Messages));
-        At(sb, "draw-time queries (blocks making them)", all.SelectMany(r => r.Queries.Split(',', StringSplitOptions.RemoveEmptyEntries)));
+        AppendSection(sb, "exceptions (by message)", all.Where(r => r.Status is "exception" or "timeout").Select(r => r.Error));
+        AppendSection(sb, "unsupported instruction forms (blocks)", all.SelectMany(r => r.Unsupported), 40);
+        AppendSection(sb, "unsupported mnemonics (blocks)", all.SelectMany(r => r.Unsupported.Select(u => u.Split(':', '.')[0]).Distinct()), 40);
+        AppendSection(sb, "spirv-val errors (first error, by message)", all.Where(r => r.ValError != "").Select(r => r.ValError));
+        AppendSection(sb, "translator messages (blocks reporting them)", all.SelectMany(r => r.Messages));
+        AppendSection(sb, "draw-time queries (blocks making them)", all.SelectMany(r => r.Queries.Split(',', StringSplitOptions.RemoveEmptyEntries)));
         // The set and binding suffix is cut off so that resources group by kind. Distinct counts
         // each kind once per block.
-        At(sb, "resource kinds (blocks using them)", all.SelectMany(r => r.Resources.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => Regex.Replace(x, "=s\\d+b\\d+$", "")).Distinct()), 60);
+        AppendSection(sb, "resource kinds (blocks using them)", all.SelectMany(r => r.Resources.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => Regex.Replace(x, "=s\\d+b\\d+$", "")).Distinct()), 60);
         return sb.ToString();
     }
 
-    static void At(System.Text.StringBuilder sb, string title, IEnumerable<string> items, int n = 25)
+    static void AppendSection(System.Text.StringBuilder sb, string title, IEnumerable<string> items, int n = 25)
     {
         // Messages are grouped after replacing their numbers. The first original message of each
         // group is shown as its example.
