@@ -779,7 +779,6 @@ internal static class Program
             sb.AppendLine($"{g.Key,-12} {g.Count(),7} {g.Sum(r => r.Stages),8}   ({kinds})");
         }
         sb.AppendLine();
-        // Groups named effect_* or layout_* are counted together.
         sb.AppendLine("per group (blocks: ok / ok-retry / invalid / exception / timeout)");
         // Every group starting with effect_ or layout_ collapses into effect_* or layout_*, so the
         // many variants share one row.
